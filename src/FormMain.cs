@@ -30,7 +30,7 @@ namespace LSManagementTool
 
             LogTrace.UseTimeOffset = true;
             LogTrace.TraceLog("---Start---");
-            args.ToList().ForEach(LogTrace.TraceLog);
+            args.ToList().ForEach(x => LogTrace.TraceLog(x));
             LogTrace.UseTimeOffset = false;
 
             InitializeComponent();
@@ -230,7 +230,7 @@ namespace LSManagementTool
             {
                 frm.ShowDialog();
 
-                var resultStatus = frm.ServerResultStatus;
+                var resultStatus = (ServerControllerStatus)frm.ServerResultStatus;
 
                 // The dialog result is tested before the status, so a cancelled dialog never
                 // closes the main form even if the server status was an error.
@@ -783,8 +783,13 @@ namespace LSManagementTool
                 ret = frmEulaConfirm.ShowDialog();
             }
 
-            // Cancelling the EULA closes the form during Load, before it is shown.
-            if (ret == DialogResult.Cancel) Close();
+            // Cancelling the EULA closes the form as soon as Load returns (Mono ignores a Close
+            // during Load), before the server check and the search of Shown.
+            if (ret == DialogResult.Cancel)
+            {
+                Shown -= FormMain_Shown;
+                BeginInvoke(new Action(Close));
+            }
 
             // Proxy Server Settings
             ServerConnect.Proxy = RegProxyUtil.LoadRegProxySettings();
@@ -1094,25 +1099,22 @@ namespace LSManagementTool
         }
 
         /// <summary>
-        /// Loads fresh copies of the two designer groups, localizes them and the designer groups,
-        /// and appends the copies as groups 2 and 3; if either resource is missing, nothing is
-        /// added.
+        /// Localizes the two designer groups and appends two new groups with the localized headers
+        /// as groups 2 and 3. Under Mono a group read from resources holds a placeholder item and
+        /// keeps the items later removed from the list, so the designer groups are emptied and the
+        /// copies are made new rather than read from resources.
         /// </summary>
         private void ListViewGroupsMultiLang()
         {
-            ComponentResourceManager resources = new ComponentResourceManager(typeof(FormMain));
-            var group = (ListViewGroup)resources.GetObject("listView_Device.Groups");
-            if (group == null) return;
-
-            group.Header = StringTable.MainList_NetDev; ;
-            var group2 = (ListViewGroup)resources.GetObject("listView_Device.Groups1");
-            if (group2 == null) return;
-            group2.Header = StringTable.MainList_USBDev;
-
+            this.listView_Device.Groups[0].Items.Clear();
+            this.listView_Device.Groups[1].Items.Clear();
             this.listView_Device.Groups[0].Header = StringTable.MainList_NetDev;
             this.listView_Device.Groups[1].Header = StringTable.MainList_USBDev;
 
-            this.listView_Device.Groups.AddRange(new[] { group, group2 });
+            this.listView_Device.Groups.AddRange(new[]
+            {
+                new ListViewGroup(StringTable.MainList_NetDev), new ListViewGroup(StringTable.MainList_USBDev)
+            });
         }
 
         private void toolStripButton_Settings_Click(object sender, EventArgs e)

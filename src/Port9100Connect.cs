@@ -6,6 +6,8 @@ namespace LSManagementTool {
     internal static class Port9100Connect {
         private const int Destport = 9100;
 
+        public enum Port9100Result { Success = 0 }
+
         public static int DoPort9100Connect(String addr, byte[] senddata, bool breadback, out byte[] readbackdata) {
             readbackdata = null;
             try {

@@ -48,7 +48,7 @@ namespace LSManagementTool {
 
         private static void WakeupWindow(IntPtr hWnd) {
             if (NativeMethods.IsIconic(hWnd)) {
-                NativeMethods.ShowWindowAsync(hWnd, NativeConstants.SW_RESTORE);
+                NativeMethods.ShowWindowAsync(hWnd, NativeMethods.SwRestore);
             }
 
             NativeMethods.SetForegroundWindow(hWnd);

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using LSManagementTool.Network.Utils;
 
 namespace LSManagementTool.Forms {
     public partial class FormConfirmation : Form {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using LSManagementTool.Devices;
 using LSManagementTool.Strings;
 using LSManagementTool.Utilities;
 
@@ -217,7 +216,7 @@ namespace LSManagementTool.Forms
                 foreach (var commandId in dev.CommandIds)
                 {
                     byte[] commondData;
-                    if (dev.ConnectIf == LsDevice.ConnectInterface.Net)
+                    if (dev.ConnectIf == ConnectInterface.Network)
                     {
                         var challengeKey = DevConnectSnmpCaller.GetChallengeKeyMibDataToString(dev.IpAddress, dev.Serial);
                         if (string.IsNullOrEmpty(challengeKey))
@@ -338,7 +337,7 @@ namespace LSManagementTool.Forms
                     backgroundWorker1.ReportProgress(ProgressActionProceed);
                     // GetActivatePjl returns null bytes when the server answers successfully but
                     // gives no file, so nothing is sent and the device keeps its current state.
-                    if (commondData != null && dev.ConnectIf == LsDevice.ConnectInterface.Net)
+                    if (commondData != null && dev.ConnectIf == ConnectInterface.Network)
                     {
                         var sendNetDataResult = SendOperationForNet(dev.IpAddress, commondData);
                         dev.Result = sendNetDataResult;
@@ -456,7 +455,7 @@ namespace LSManagementTool.Forms
         /// <returns></returns>
         private Tuple<byte[], ServerControllerStatus, string> GetActivatePjl(LsDevice device, string commandId)
         {
-            var serverResult = Devices.ServerController.GetActivateCommand(device, commandId);
+            var serverResult = ServerController.GetActivateCommand(device, commandId);
 
             Task.WhenAll();
 
@@ -489,7 +488,7 @@ namespace LSManagementTool.Forms
         /// <returns></returns>
         private Tuple<List<ResponseDevice>, ServerControllerStatus, string> SendActivateFinish(List<LsDevice> devices)
         {
-            var activateResult = Devices.ServerController.SendActivateFinish(devices);
+            var activateResult = ServerController.SendActivateFinish(devices);
 
             Task.WaitAll();
 

@@ -71,7 +71,7 @@ namespace LSManagementTool.Forms
             // The helper writes its results to this temp file; DoSearch reads and deletes it after
             // the process exits.
             _usbSearchedfile = Path.GetTempFileName();
-            var ret = DevConnectUsbCaller.CreateSearchProcess(_usbSearchedfile, out UsbSearchProcess);
+            var ret = DevConnectUsbCaller.CreateSearchProcess(_usbSearchedfile, ref UsbSearchProcess);
 
             if (UsbSearchProcess == null)
             {
@@ -101,11 +101,11 @@ namespace LSManagementTool.Forms
             switch (mode)
             {
                 case SnmpMode.Ipbc:
-                    ret = DevConnectSnmpCaller.CreateSnmpProcess(_snmpSearchedFile, out _snmpSearchProcess,
+                    ret = DevConnectSnmpCaller.CreateSnmpProcess(_snmpSearchedFile, ref _snmpSearchProcess,
                         SnmpMode.Ipbc, "");
                     break;
                 case SnmpMode.Ipuc:
-                    ret = DevConnectSnmpCaller.CreateSnmpProcess(_snmpSearchedFile, out _snmpSearchProcess,
+                    ret = DevConnectSnmpCaller.CreateSnmpProcess(_snmpSearchedFile, ref _snmpSearchProcess,
                         SnmpMode.Ipuc, param);
                     break;
             }

@@ -302,9 +302,11 @@ namespace LSManagementTool.Utilities {
 
     /// <summary>
     /// Keyed by the current user's SID under HKEY_USERS, so each Windows account keeps its own
-    /// settings.
+    /// settings. Where no SID can be had (Mono throws NotImplementedException) the user name
+    /// stands in for it.
     /// </summary>
-    public static readonly string RegPathProxy = string.Format("{0}\\SOFTWARE\\ExampleVendor\\SoftwareLicenseManagementTool", WindowsIdentity.GetCurrent().User);
+    public static readonly string RegPathProxy = string.Format("{0}\\SOFTWARE\\ExampleVendor\\SoftwareLicenseManagementTool",
+      new Func<object>(() => { try { return (object)WindowsIdentity.GetCurrent().User ?? Environment.UserName; } catch (Exception) { return Environment.UserName; } })());
 
     // レジストリ位置
     public const string RegRoot = @"HKEY_USERS\";

@@ -15,6 +15,8 @@ namespace LSManagementTool.Wrapper
 {
     internal static class DevConnectUsbCaller
     {
+        public enum DevConnectResult { Success = 0 }
+
         public static class PJL
         {
             public static byte[] GET_CHALLENGEKEY = new byte[]
