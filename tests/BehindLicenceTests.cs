@@ -97,7 +97,8 @@ namespace LSManagementTool.Tests
             var main = MainWindow.Open();
             var net = LsDevicesManager.Instance.GetAll().Single(d => d.Serial == "B00000000000002");
             var usb = LsDevicesManager.Instance.GetAll().Single(d => d.Serial == "E00000000000005");
-            var log = Path.Combine(Path.GetTempPath(), "sendlog-" + Guid.NewGuid() + ".csv");
+            var log = Path.Combine(UserLog, AppInfo.DefaultLogFileName);
+            File.Delete(log);
             File.Delete(Path.Combine(UserLog, "licence.lic"));
             lock (StandIns.Events) StandIns.Events.Clear();
             using (var server = new Responder((path, posted) => Accepting(path, posted)))
@@ -116,7 +117,7 @@ namespace LSManagementTool.Tests
                         }
                         else if (form is FormConfirmation) Ui.Post(() => Ui.Click(form, "buttonActivate"));
                         else if (form is FormResultInfo) Ui.Click(form, "buttonOK");
-                        else if (!(form is FormSending)) JobTests.SaveAs(form, log);
+                        else if (!(form is FormSending)) JobTests.SaveAs(form, null);
                     };
                     Ui.Do(() =>
                     {

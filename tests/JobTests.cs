@@ -134,12 +134,12 @@ namespace LSManagementTool.Tests
             Assert.Contains(lines.Skip(usb), l => l.StartsWith(",,E00000000000005,Printer E500"));
         }
 
-        /// <summary>Answers Mono's save dialog with the given file name.</summary>
+        /// <summary>Answers Mono's save dialog with the given file name (null: the one it offers).</summary>
         internal static void SaveAs(Form form, string path)
         {
             var save = Controls(form).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == "Save");
             if (save == null) return;
-            Controls(form).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+            if (path != null) Controls(form).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
             Ui.Post(() => save.PerformClick());
         }
 
@@ -222,7 +222,7 @@ namespace LSManagementTool.Tests
         }
 
         [Fact]
-        public void ProxySettings_are_saved_and_the_next_request_goes_through_them()
+        public async System.Threading.Tasks.Task ProxySettings_are_saved_and_the_next_request_goes_through_them()
         {
             var main = MainWindow.Open();
             var proxy = new TcpListener(IPAddress.Loopback, 0);
@@ -245,7 +245,7 @@ namespace LSManagementTool.Tests
                 ServerURL.RootPath = "http://activation.test";
                 var asked = proxy.AcceptTcpClientAsync();
                 var check = System.Threading.Tasks.Task.Run(() => ServerController.ServerAccsess());
-                using (var client = asked.Result)
+                using (var client = await asked)
                 {
                     var stream = client.GetStream();
                     var request = new StreamReader(stream).ReadLine();
@@ -253,7 +253,7 @@ namespace LSManagementTool.Tests
                     var reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 12\r\nConnection: close\r\n\r\n{\"status\":0}");
                     stream.Write(reply, 0, reply.Length);
                 }
-                Assert.Equal(ServerControllerStatus.Success, check.Result.Item2);
+                Assert.Equal(ServerControllerStatus.Success, (await check).Item2);
             }
             finally
             {
