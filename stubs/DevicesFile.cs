@@ -12,7 +12,6 @@ namespace StandIns
     internal sealed class DevicesFile
     {
         public List<string> Range { get; } = new List<string>();
-        public int RestartSeconds { get; private set; } = 3;
         public List<Dictionary<string, string>> Devices { get; } = new List<Dictionary<string, string>>();
 
         public IEnumerable<Dictionary<string, string>> OfKind(string kind)
@@ -57,7 +56,6 @@ namespace StandIns
                 var fields = line.Split(';').Select(f => f.Split(new[] { '=' }, 2))
                     .ToDictionary(f => f[0].Trim(), f => f.Length > 1 ? f[1].Trim() : string.Empty);
                 if (fields.ContainsKey("kind")) file.Devices.Add(fields);
-                else if (fields.ContainsKey("restart")) file.RestartSeconds = int.Parse(fields["restart"]);
                 else if (fields.ContainsKey("range")) file.Range.AddRange(Expand(fields["range"]));
             }
             return file;

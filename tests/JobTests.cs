@@ -199,6 +199,7 @@ namespace LSManagementTool.Tests
         {
             var main = MainWindow.Open();
             Ui.Do(() => MainWindow.Item("A00000000000001").Checked = true);
+            bool? stayedOpen = null;
             Ui.Answer = form =>
             {
                 if (form is FormLicenceSelection)
@@ -210,13 +211,20 @@ namespace LSManagementTool.Tests
                 else if (form is FormErrorInfo)
                 {
                     Ui.Click(form, "buttonOK");
-                    Ui.Post(() => Ui.Click(Application.OpenForms.OfType<FormLicenceSelection>().Single(), "buttonCancel"));
+                    Ui.Post(() =>
+                    {
+                        // the error box is dismissed: the licence dialog is still open for another entry
+                        var licence = Application.OpenForms.OfType<FormLicenceSelection>().SingleOrDefault(f => f.Visible);
+                        stayedOpen = licence != null;
+                        if (licence != null) Ui.Click(licence, "buttonCancel");
+                    });
                 }
             };
             var seen = Ui.Seen.Count;
             MainWindow.Handle("toolStripButton_Activate_Click");
-            MainWindow.WaitIdle(() => Ui.Seen.Count > seen + 1);
+            MainWindow.WaitIdle(() => stayedOpen.HasValue);
             Assert.Contains(Ui.Seen.Skip(seen), s => s.StartsWith(nameof(FormErrorInfo)) && s.Contains("The licence code is not valid."));
+            Assert.True(stayedOpen);
             Assert.True(Ui.Get(() => main.Visible));
             Ui.Do(() => MainWindow.Item("A00000000000001").Checked = false);
         }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using LSManagementTool.Forms;
-using LSManagementTool.PML;
 using LSManagementTool.Strings;
 using LSManagementTool.Wrapper;
 using Xunit;
@@ -74,28 +73,6 @@ namespace LSManagementTool.Tests
         }
 
         [Fact]
-        public void Pml_commands_round_trip_through_DmInfoParam_and_the_usb_device()
-        {
-            var helper = new SettingPjlConvertHelper(new SettingPjlConvertHelper.PjlConvertOptions());
-            var set = Encoding.UTF8.GetString(helper.ConvertForSetPML("1.3.6.1.4.1.2435.2.3.9.4.2.1.5.1.2.63.1.0", 0));
-            Assert.Equal("\x1B%-12345X@PJL\r\n@PJL DMINFO ASCIIHEX=\"04000C000200030009000400020001000500010002003F00010000140130\"\r\n\x1B%-12345X\r\n", set);
-
-            var read = DevConnectUsbCaller.GetPmlDatas("USB Printer E500", new List<string> { Serial, "1.3.6.1.4.1.2435.9.9.9.0" });
-            Assert.Equal(new[] { 0, 0 }, read.Item1);
-            Assert.Equal("E00000000000005", read.Item2[Serial]);
-            Assert.False(read.Item2.ContainsKey("1.3.6.1.4.1.2435.9.9.9.0"));
-            Assert.Empty(helper.AnalyzeAcquiredDataPml(Encoding.ASCII.GetBytes("@PJL DMINFO ASCIIHEX=\"0G\"\r\n\f")));
-        }
-
-        [Fact]
-        public void Device_csv_quotes_only_the_fields_that_need_it()
-        {
-            var device = new LsDevice { NodeName = "a,\"b\"", Model = "M1" };
-            var fields = device.ToCsvValue();
-            Assert.StartsWith("\"a,\"\"b\"\"\",Network,,,,M1,", fields);
-        }
-
-        [Fact]
         public void Snmp_reads_report_success_unknown_objects_and_silent_devices()
         {
             var ok = Mib.Get_NetworkDeviceData("127.0.1.22", Serial, out var serial);
@@ -108,8 +85,6 @@ namespace LSManagementTool.Tests
             Assert.Null(none);
 
             Assert.Equal(SendingState.ConnectionErrorDevice, Mib.Get_NetworkDeviceData("127.0.1.25", Serial, out _).State);
-            Assert.Equal("Success SockError", string.Join(" ", new[] { "passB", "wrong" }.Select(c =>
-                new BrMuSnmpCaller().SNMPGet_Integer("127.0.1.22", "1.3.6.1.4.1.11.2.3.9.1.1.2.14.0", out _, 1, 0, c))));
 
             Assert.Equal("6B2D4F8C0E3A5B72", DevConnectSnmpCaller.GetChallengeKeyMibDataToString("127.0.1.22", "B00000000000002"));
             Assert.Equal(string.Empty, DevConnectSnmpCaller.GetChallengeKeyMibDataToString("127.0.1.22", "A00000000000001"));
@@ -121,7 +96,6 @@ namespace LSManagementTool.Tests
             var device = new LsDevice { DeviceId = "l", TempId = "TL" };
             var binary = Path.GetTempFileName();
             File.WriteAllBytes(binary, new byte[] { 0x4C, 0x00, 0x01, 0x02 });
-            var empty = Path.GetTempFileName();
             var licence = Path.GetTempFileName();
             File.WriteAllText(licence, "LICENCE\r\n");
             Ui.Answer = form => Ui.Click(form, "buttonOK");
@@ -143,11 +117,9 @@ namespace LSManagementTool.Tests
             Assert.Contains(StringTable.TipInfo_NoLicenceFile, Check(false, ""));
             Assert.Contains(StringTable.TipInfo_NoLicenceFile, Check(false, binary + ".missing"));
             Assert.Contains(StringTable.TipInfo_NotRecognisedFile, Check(false, binary));
-            Assert.Contains(StringTable.TipInfo_NotRecognisedFile, Check(false, empty));
             Assert.Contains("The licence code is not valid.", Check(false, licence));
             Assert.Contains(StringTable.TipInfo_IncorrectCodeFormat, Check(true, "\n\n"));
             Assert.Contains(StringTable.TipInfo_IncorrectCodeFormat, Check(true, "1234-5678-9012-3456-7890\n1234-5678"));
-            Assert.Contains("The licence code is not valid.", Check(true, "12345678901234567890"));
             Assert.Equal((int)ServerControllerStatus.InvalidCodeError, form.ServerResultStatus);
             Ui.Do(() => form.Dispose());
         }

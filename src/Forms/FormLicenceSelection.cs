@@ -101,9 +101,9 @@ namespace LSManagementTool.Forms
         }
 
         /// <summary>
-        /// The OK button has DialogResult.OK, so the form tries to close after this handler
-        /// returns. The flag must be reset first so that only failures from this attempt block the
-        /// close.
+        /// The handler sets DialogResult.OK itself only when the entry was accepted, so the form
+        /// closes only then. The flag must be reset first so that only failures from this attempt
+        /// block the close.
         /// </summary>
         private void buttonOK_Click(object sender, EventArgs e)
         {
@@ -114,6 +114,7 @@ namespace LSManagementTool.Forms
             // Runs after the check so the rejected entry is cleared and refocused only when the
             // close is being blocked.
             ClearInvalidData(_isCloseOk);
+            if (_isCloseOk) DialogResult = DialogResult.OK;
 
             Cursor = Cursors.Default;
         }
@@ -413,7 +414,6 @@ namespace LSManagementTool.Forms
             // 
             // buttonOK
             // 
-            buttonOK.DialogResult = DialogResult.OK;
             resources.ApplyResources(buttonOK, "buttonOK");
             buttonOK.Name = "buttonOK";
             buttonOK.UseVisualStyleBackColor = true;

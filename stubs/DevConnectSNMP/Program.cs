@@ -1,7 +1,8 @@
 // Stand-in for the maker's network helper program (bin\DevConnectSNMP.exe): a small SNMPv1 client
 // over the BrMuSNMP stand-in library. -ipbc asks the devices file's search range instead of a
-// broadcast; -ipuc asks a list of addresses, ranges and node names; -io gets/sets OIDs; -pw checks
-// a password. Result files are written in the formats DevConnectSnmpCaller reads.
+// broadcast; -ipuc asks a list of addresses, ranges and node names (resolved from the devices
+// file's network devices, wherever they are); -io gets/sets OIDs; -pw checks a password. Result
+// files are written in the formats DevConnectSnmpCaller reads.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -165,8 +166,9 @@ namespace StandIns
         {
             var entries = list.Split(',').Select(e => e.Trim()).Where(e => e.Length > 0).ToList();
             var names = entries.Where(e => Address(e) == null && Range(e) == null).ToList();
-            var named = names.Count == 0 ? new List<string>() : DevicesFile.Load().Range.AsParallel().AsOrdered()
-                .WithDegreeOfParallelism(64).Where(ip => names.Contains(GetText(ip, SysName), StringComparer.OrdinalIgnoreCase)).ToList();
+            // a node name resolves, as on a network, to the network device of that name (its sysName)
+            var named = names.Count == 0 ? Enumerable.Empty<string>() : DevicesFile.Load().OfKind("net")
+                .Where(d => names.Contains(DevicesFile.Value(d, "name"), StringComparer.OrdinalIgnoreCase)).Select(d => DevicesFile.Value(d, "ip"));
             return entries.SelectMany(e => Address(e) != null ? new[] { Address(e) } : Range(e) ?? Enumerable.Empty<string>()).Concat(named);
         }
 

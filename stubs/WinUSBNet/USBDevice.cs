@@ -11,7 +11,6 @@ namespace MadWizard.WinUSBNet
 {
     public enum USBBaseClass
     {
-        Unknown = -1,
         VendorSpecific = 0xFF
     }
 
