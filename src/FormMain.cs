@@ -87,6 +87,7 @@ namespace LSManagementTool
                 {
                     ErrorMessage.ShowErrorMessage(StringTable.FormTitle_Error, severStatus.Item2, true);
                     this.Close();
+                    return;
                 }
             }
             SearchingDevices();
@@ -323,13 +324,14 @@ namespace LSManagementTool
             // Get server SW
             var getSswStatus = ServerController.GetSswAndActivatedFunctionList(
                                    LsDevicesManager.Instance.GetAll(),true, false, true);
-            // After a temp-id error the list is fetched again with all flags off; other
-            // non-success results are ignored and the list view is still rebuilt.
+            // After a temp-id error the list is fetched again with all flags off; an access error
+            // closes the form; other non-success results are ignored and the list view is still
+            // rebuilt.
             switch (getSswStatus)
             {
                 case ServerControllerStatus.AccsessError:
                     Close();
-                    break;
+                    return;
                 case ServerControllerStatus.TempIdError:
                     ServerController.GetSswAndActivatedFunctionList(
                         LsDevicesManager.Instance.GetAll(), false, false, false);
@@ -1092,7 +1094,7 @@ namespace LSManagementTool
             }
 
             // sorted
-            var headerList = netHeaderList.Union(usbHeaderList);
+            var headerList = netHeaderList.Concat(usbHeaderList);
             exportDataList.AddRange(headerList);
 
             return exportDataList;

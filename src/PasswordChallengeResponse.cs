@@ -41,6 +41,8 @@ namespace LSManagementTool {
                     res = GetChallenge(ip, out challenge, snmpcaller);
                     if (res == BrMuSnmpCaller.SnmpRes.Success && EncryptPassword_PassEnc(oldpass, newpass, challenge, out encrypted)) {
                         res = snmpcaller.SNMPSet_Binary(ip, OidBrDeviceNegotiationChangePassword, encrypted, 2, 0, "internal");
+                    } else if (res == BrMuSnmpCaller.SnmpRes.Success) {
+                        res = BrMuSnmpCaller.SnmpRes.OtherError;
                     }
                     break;
                 case PassChangeMethod.PassHashEnc:
@@ -49,6 +51,8 @@ namespace LSManagementTool {
                     byte[] encrypted2;
                     if (res == BrMuSnmpCaller.SnmpRes.Success && EncryptPassword_PassHashEnc(oldpass, newpass, challenge2, out encrypted2)) {
                         res = snmpcaller.SNMPSet_Binary(ip, OidBrDeviceNegotiationChangePassword, encrypted2, 2, 0, "internal");
+                    } else if (res == BrMuSnmpCaller.SnmpRes.Success) {
+                        res = BrMuSnmpCaller.SnmpRes.OtherError;
                     }
                     break;
                 case PassChangeMethod.NoEnc:
@@ -143,6 +147,9 @@ namespace LSManagementTool {
 
             var passbuf = new byte[32];
             var newpassbuf = Encoding.ASCII.GetBytes(newpass);
+            if (newpassbuf.Length > passbuf.Length) {
+                return false;
+            }
             Array.Copy(newpassbuf, passbuf, newpassbuf.Length);
 
             var rng = new RNGCryptoServiceProvider();

@@ -5,6 +5,7 @@ using System.Net.Sockets;
 namespace LSManagementTool {
     internal static class Port9100Connect {
         private const int Destport = 9100;
+        private const byte FormFeed = 0x0C;
 
         public enum Port9100Result { Success = 0 }
 
@@ -21,13 +22,14 @@ namespace LSManagementTool {
                     }
                     using (var memstream = new MemoryStream()) {
                         var tmpbuf = new byte[256];
+                        // A PJL reply ends with a form feed; until then more of it is still coming.
                         do {
                             var read = stream.Read(tmpbuf, 0, tmpbuf.Length);
                             if (read == 0) {
                                 break;
                             }
                             memstream.Write(tmpbuf, 0, read);
-                        } while (stream.DataAvailable);
+                        } while (stream.DataAvailable || memstream.GetBuffer()[memstream.Length - 1] != FormFeed);
                         readbackdata = memstream.ToArray();
                     }
                     return 0;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -177,6 +178,19 @@ namespace LSManagementTool.Tests
                     Assert.Equal(new[] { "H00000000000008|" + prefix + StringTable.Status_DevBusy, "E00000000000006|" + prefix + StringTable.Status_ConnectionError_Machine },
                         Rows(sending));
                     Ui.Do(() => sending.Close());
+
+                    // a password check that fails, or still runs after 30 s, fails every network device
+                    foreach (var check in new[] { "/bin/false", "/bin/sleep" })
+                    {
+                        var form = Ui.Get(() => new FormSending(new List<LsDevice> { b, busy }, new List<string> { "12345678901234567890" }, "passB", main));
+                        var process = Process.Start(new ProcessStartInfo(check, "60") { UseShellExecute = false });
+                        Priv.Set(form, "m_pwCheckProcess", process);
+                        Assert.Equal(-1, Priv.Call(form, "CheckPasswordTask"));
+                        Assert.True(process.HasExited);
+                        Assert.All(new[] { b, busy }, d => Assert.Equal(SendingState.InternalError, d.Result.State));
+                        Ui.Do(() => form.Dispose());
+                        b.Result.State = busy.Result.State = SendingState.UnKnown;
+                    }
                 }
                 finally
                 {
@@ -227,6 +241,27 @@ namespace LSManagementTool.Tests
             var lines = File.ReadAllLines(result);
             Assert.Contains(lines, l => l == "\"NODE-A\",\"127.0.1.21\",\"A00000000000001\",\"Printer A100\",\"" + StringTable.Status_Complete + "\"");
             Reset(net, usb);
+
+            // a run that fails on the way (here on the server's session error at the finish) still ends
+            using (var server = new Responder((path, posted) =>
+                path == "/sendActivateFinish" ? new { status = 4, message = "Session expired" } : Accepting(path, posted)))
+            {
+                ServerURL.RootPath = server.Url;
+                net.CommandIds = new List<string> { "R1" };
+                try
+                {
+                    Ui.Post(() => new FormRecovery(new List<LsDevice> { net }).ShowDialog());
+                    var recovery = Finished<FormRecovery>();
+                    Assert.Equal(new[] { "A00000000000001|" + StringTable.Error_Prefix + " " + StringTable.Status_InternalErr }, Rows(recovery));
+                    Ui.Do(() => recovery.Close());
+                }
+                finally
+                {
+                    ServerURL.RootPath = _standIns.ServerUrl;
+                    net.CommandIds = new List<string>();
+                }
+            }
+            Reset(net);
         }
     }
 }

@@ -35,6 +35,9 @@ namespace LSManagementTool.Tests
             {
                 host = new Form { ShowInTaskbar = false };
                 var unused = host.Handle;
+                // An error box that ends the program calls Application.Exit, which would end this
+                // thread's loop and every test after it: the host, the first form, refuses it.
+                host.FormClosing += (s, e) => e.Cancel = e.CloseReason == CloseReason.ApplicationExitCall;
                 var timer = new System.Windows.Forms.Timer { Interval = 150 };
                 timer.Tick += (s, e) => AnswerDialogs();
                 timer.Start();
@@ -116,6 +119,11 @@ namespace LSManagementTool.Tests
         public static object Field(object target, string name)
         {
             return target.GetType().GetField(name, Any).GetValue(target);
+        }
+
+        public static void Set(object target, string name, object value)
+        {
+            target.GetType().GetField(name, Any).SetValue(target, value);
         }
 
         public static object Call(object target, string name, params object[] args)

@@ -21,8 +21,11 @@ namespace LSManagementTool.Tests
     {
         private static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
 
+        private readonly string _serverUrl;
+
         public JobTests(StandIns standIns)
         {
+            _serverUrl = standIns.ServerUrl;
             ServerURL.RootPath = standIns.ServerUrl;
         }
 
@@ -37,6 +40,24 @@ namespace LSManagementTool.Tests
                 refused.Show();
             });
             Ui.WaitFor(() => refused.IsDisposed || !refused.Visible);
+
+            // an access error at the server check ends the start: no search follows
+            using (var server = new Responder((path, posted) => new { status = 2, message = "Access denied" }))
+            {
+                ServerURL.RootPath = server.Url;
+                FormMain denied = null;
+                var seen = Ui.Seen.Count;
+                Ui.Answer = MainWindow.AnswerOk;
+                Ui.Do(() =>
+                {
+                    denied = new FormMain();
+                    denied.Show();
+                });
+                MainWindow.WaitIdle(() => denied.IsDisposed);
+                ServerURL.RootPath = _serverUrl;
+                Assert.Contains(Ui.Seen.Skip(seen), s => s.StartsWith(nameof(FormErrorInfo)) && s.Contains("Access denied"));
+                Assert.DoesNotContain(Ui.Seen.Skip(seen), s => s.StartsWith(nameof(FormSearching)));
+            }
 
             var main = MainWindow.Open();
             Assert.True(Ui.Get(() => main.Visible));
@@ -91,23 +112,37 @@ namespace LSManagementTool.Tests
             Assert.DoesNotContain(items, i => i.Contains("C00000000000003") || i.Contains("000G01234567890"));
             var count = Ui.Get(() => ((ToolStripStatusLabel)Priv.Field(MainWindow.Open(), "toolStripStatus_DevNum")).Text);
             Assert.Equal($"Network devices: {items.Count(i => i.StartsWith("Network"))} USB devices: 2", count);
+
+            // a result line with an empty field left unquoted (no MAC address) still gives the device
+            var result = Path.GetTempFileName();
+            File.WriteAllText(result, "1,\"127.0.1.22\",,\"1\",\"NODE-B\",\"Printer B200\",\"B00000000000002\",\"Floor 2\",\"Admin\","
+                + "\"6B2D4F8C0E3A5B72\",\"1\",\"1\",\"PRINTERB200\";\r\n");
+            var read = Wrapper.DevConnectSnmpCaller.ReadSearchResult(result);
+            File.Delete(result);
+            Assert.Equal("NODE-B", Assert.Single(read).NodeName);
+            Assert.Equal(string.Empty, read[0].MacAddress);
         }
 
         [Fact]
         public void Add_rejects_a_bad_address_then_adds_the_device_found()
         {
             MainWindow.Open();
+            var errors = 0;
             Ui.Answer = form =>
             {
                 if (form is FormAddMachine) Enter(form, "300.1.2.3");
                 else if (form is FormErrorInfo)
                 {
                     Ui.Click(form, "buttonOK");
-                    Enter(Application.OpenForms.OfType<FormAddMachine>().Single(), "127.0.1.100");
+                    var add = Application.OpenForms.OfType<FormAddMachine>().Single();
+                    // a range whose end is written with a leading zero counts its two addresses
+                    if (errors++ == 0) Enter(add, "127.0.1.100, 127.0.1.98-127.0.1.099");
+                    else Ui.Post(() => Ui.Click(add, "buttonCancel"));
                 }
             };
             MainWindow.Handle("toolStripButton_Add_Click");
-            MainWindow.WaitIdle(() => MainWindow.Items().Any(i => i.Contains("G00000000000007")));
+            MainWindow.WaitIdle(() => errors > 1 || MainWindow.Items().Any(i => i.Contains("G00000000000007")));
+            Assert.Equal(1, errors);
             Assert.Contains(Ui.Seen, s => s.StartsWith(nameof(FormErrorInfo)) && s.Contains(StringTable.ErrorInfo_InvalidIP));
         }
 

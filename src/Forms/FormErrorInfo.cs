@@ -103,6 +103,10 @@ namespace LSManagementTool.Forms
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                pictureBox1.Image?.Dispose();
+            }
             base.Dispose(disposing);
         }
 

@@ -185,7 +185,8 @@ namespace LSManagementTool.Forms
             else
             {
                 // An End report always fills the bar and unlocks OK, whatever the outcome, because
-                // every exit path of DoWork ends with one.
+                // every exit path of DoWork ends with one (RunWorkerCompleted gives it when DoWork
+                // throws).
                 progressBar1.Value = progressBar1.Maximum;
                 this.buttonOK.Enabled = true;
                 this.Cursor = Cursors.Default;
@@ -207,6 +208,7 @@ namespace LSManagementTool.Forms
             LogTrace.TraceLog("SendPjlFile Start");
             var serverRet = ServerControllerStatus.Success;
             var activeMessage = string.Empty;
+            var serverRetLock = new object();
             var po = new ParallelOptions
             {
                 MaxDegreeOfParallelism = SendTaskNum.MaxParatask // The number of parallels to be processed at one time 
@@ -311,10 +313,13 @@ namespace LSManagementTool.Forms
                         {
                             // Only the first server failure is kept; later failures from other
                             // devices leave the recorded status and message unchanged.
-                            if (serverRet == ServerControllerStatus.Success)
+                            lock (serverRetLock)
                             {
-                                serverRet = pjlData.Item2;
-                                activeMessage = pjlData.Item3;
+                                if (serverRet == ServerControllerStatus.Success)
+                                {
+                                    serverRet = pjlData.Item2;
+                                    activeMessage = pjlData.Item3;
+                                }
                             }
                         }
                         else
@@ -492,9 +497,10 @@ namespace LSManagementTool.Forms
 
             Task.WaitAll();
 
-            if (ServerControllerResponseStatus != ServerControllerStatus.Success)
+            // TempIdError keeps the device list, as DoWork handles it like Success.
+            if (activateResult.Item2 != ServerControllerStatus.Success && activateResult.Item2 != ServerControllerStatus.TempIdError)
             {
-                LogTrace.TraceLog($"SendActivateFinish()Error:{activateResult.Item2}:{ServerResponseMessage}");
+                LogTrace.TraceLog($"SendActivateFinish()Error:{activateResult.Item2}:{activateResult.Item1.Message}");
                 // On failure the device list is null, so callers must check the status before
                 // using Item1.
                 return new Tuple<List<ResponseDevice>, ServerControllerStatus, string>(null, activateResult.Item2, activateResult.Item1.Message);
@@ -564,6 +570,14 @@ namespace LSManagementTool.Forms
         // Completion event handler of backgroundWorker1
         private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // An exception in DoWork skips its End report: the devices it left in Sending failed,
+            // and the End report is given here so that OK is enabled.
+            if (e.Error != null)
+            {
+                LogTrace.TraceLog(e.Error);
+                _mSendDataDevice.FindAll(x => x.Result.State == SendingState.Sending).ForEach(x => x.Result.State = SendingState.InternalError);
+                backgroundWorker1_ProgressChanged(sender, new ProgressChangedEventArgs(ProgressActionEnd, null));
+            }
             // Export recovery log
             SaveResultLog();
         }

@@ -21,6 +21,10 @@ namespace LSManagementTool.Forms
 			{
 				components.Dispose();
 			}
+			if (disposing)
+			{
+				m_pwCheckProcess?.Dispose();
+			}
 			base.Dispose(disposing);
 		}
 

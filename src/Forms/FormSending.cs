@@ -193,6 +193,9 @@ namespace LSManagementTool.Forms
 				TimeSpan ts = sw.Elapsed;
 				if (ts.Seconds > 30)
 				{
+					// A check still running is stopped, and fails like a check that ended in error.
+					m_pwCheckProcess.Kill();
+					m_pwCheckProcess.WaitForExit();
 					break;
 				}
 				sw.Start();
@@ -204,8 +207,7 @@ namespace LSManagementTool.Forms
 				// networkDevice指定
 				// パスワードチェックで異常が発生した場合、1台でも空のファイルが出力される
 				File.Delete(m_passcheckfile);
-				// The break means only the first network device is marked InternalError. The
-				// others keep their earlier state.
+				// Every network device is marked InternalError.
 				foreach (var dev in _mSendDataDevice.Where(x => x.ConnectIf == ConnectInterface.Network))
 				{
 					dev.Result = new SendingResult
@@ -214,7 +216,6 @@ namespace LSManagementTool.Forms
 						StageResult = (int)ResColumn.Result - 3, // challenge key取得での結果
 						State = SendingState.InternalError
 					};
-					break;
 				}
 				return -1;
 			}
@@ -226,6 +227,7 @@ namespace LSManagementTool.Forms
 				// process.
 				if (retlist == null)
 				{
+					File.Delete(m_passcheckfile);
 					foreach (var dev in _mSendDataDevice.Where(x => x.ConnectIf == ConnectInterface.Network))
 					{
 						dev.Result = new SendingResult
@@ -234,7 +236,6 @@ namespace LSManagementTool.Forms
 							StageResult = (int)ResColumn.Result - 3, // challenge key取得での結果
 							State = SendingState.InternalError
 						};
-						break;
 					}
 					return -1;
 				}

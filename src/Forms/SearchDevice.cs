@@ -69,12 +69,13 @@ namespace LSManagementTool.Forms
         private void UsbDeviceSearch()
         {
             // The helper writes its results to this temp file; DoSearch reads and deletes it after
-            // the process exits.
+            // the process exits, and it is deleted here when the helper does not start.
             _usbSearchedfile = Path.GetTempFileName();
             var ret = DevConnectUsbCaller.CreateSearchProcess(_usbSearchedfile, ref UsbSearchProcess);
 
             if (UsbSearchProcess == null)
             {
+                File.Delete(_usbSearchedfile);
                 // The error code is "0" plus the start result, e.g. a result of 5 gives "05".
                 // UsbModuleExist false lets the dialog stop waiting for USB.
                 ShowErrorMsg(_internalErrorMsg + "0" + ret);
@@ -112,6 +113,7 @@ namespace LSManagementTool.Forms
 
             if (_snmpSearchProcess == null)
             {
+                File.Delete(_snmpSearchedFile);
                 ShowErrorMsg(_internalErrorMsg + "0" + ret);
                 NetModuleExist = false;
             }
@@ -170,6 +172,8 @@ namespace LSManagementTool.Forms
                 // retried.
                 NetStatus = true;
                 File.Delete(_snmpSearchedFile);
+                _snmpSearchProcess.Dispose();
+                _snmpSearchProcess = null;
             }
 
             // A USB helper that never started leaves UsbStatus false; the dialog relies on

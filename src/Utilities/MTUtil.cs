@@ -104,7 +104,7 @@ namespace LSManagementTool.Utilities {
 
           // Convert IP addresses to number.
           var number = IpAddressToInt(addressFrom);
-          var lastPart = addressTo;
+          var lastPart = IpAddressToInt(addressTo);
           while (true) {
             // Convert number to IP addresses.
             var byteValue = BitConverter.GetBytes(number);
@@ -115,7 +115,7 @@ namespace LSManagementTool.Utilities {
               lstip.Add(lastIpString);
             }
             // Break out of loop, if reach the max.
-            if (lastIpString == lastPart || lstip.Count >= (SpecifiedDeviceMaxCount + 1)) {
+            if (number >= lastPart || lstip.Count >= (SpecifiedDeviceMaxCount + 1)) {
               break;
             }
             number++;

@@ -81,14 +81,12 @@ namespace LSManagementTool.Wrapper
             if (string.IsNullOrEmpty(str))return string.Empty;
             if (bUtf8)
             {
-                // Each byte goes out as "{0:X}" with no zero padding, so bytes under 0x10 take one
-                // hex digit. For example 0x0A gives "A" and 0x41 gives "41", so "\nA" becomes
-                // "A41" and byte boundaries can't be recovered from the text.
-                ret = Encoding.GetEncoding("UTF-8").GetBytes(str).Aggregate(ret, (current, t) => current + string.Format("{0:X}", t));
+                // Each byte goes out as two hex digits, e.g. "\nA" becomes "0A41".
+                ret = Encoding.GetEncoding("UTF-8").GetBytes(str).Aggregate(ret, (current, t) => current + string.Format("{0:X2}", t));
             }
             else
             {
-                ret = Encoding.Default.GetBytes(str).Aggregate(ret, (current, t) => current + string.Format("{0:X}", t));
+                ret = Encoding.Default.GetBytes(str).Aggregate(ret, (current, t) => current + string.Format("{0:X2}", t));
             }
             return ret;
         }
@@ -112,7 +110,9 @@ namespace LSManagementTool.Wrapper
             // Busy-waits with no sleep and no timeout, so a helper that never exits blocks this
             // thread forever.
             do{} while (!process.HasExited);
-            if (process.ExitCode != 0){
+            var exitCode = process.ExitCode;
+            process.Dispose();
+            if (exitCode != 0){
                 File.Delete(tmpFile);
                 return false;
             }
@@ -419,9 +419,10 @@ namespace LSManagementTool.Wrapper
                     if (end <= 0) {end = line.Length;}
                 }
                 else{
-                    idx = line.IndexOf(',', end + 1);
+                    // Searched from end itself, so an empty field (",," or ",;") gives "".
+                    idx = line.IndexOf(',', end);
                     if (idx < 0)
-                        idx = line.IndexOf(';', end + 1);
+                        idx = line.IndexOf(';', end);
                     string element;
                     if (idx < 0)
                     {
@@ -558,11 +559,14 @@ namespace LSManagementTool.Wrapper
         }
         /// <summary>
         /// Sends all of the list in a single helper run. Returns false if the run takes longer than
-        /// 10 s. The process is not killed in that case, but its input file is deleted.
+        /// 10 s; the process is then killed and its input file deleted.
         /// </summary>
         public static bool GetOidDataFromNetworkDevice(ref List<DevConnectSnmpCallerMibData> list){
             var tmpInFile = Path.GetTempFileName(); 
-            if (!CreateCommandInputFile(tmpInFile, list)) return false;
+            if (!CreateCommandInputFile(tmpInFile, list)){
+                File.Delete(tmpInFile);
+                return false;
+            }
             var process = CreateCommandProcess(tmpInFile);
             if (process == null){
                 File.Delete(tmpInFile);
@@ -570,9 +574,12 @@ namespace LSManagementTool.Wrapper
             }
             process.WaitForExit(10 * 1000);
             if (!process.HasExited){
+                process.Kill();
+                process.Dispose();
                 File.Delete(tmpInFile);
                 return false;
             }
+            process.Dispose();
             var ret = GetCommandResult(tmpInFile, ref list);
             File.Delete(tmpInFile);
             return ret;

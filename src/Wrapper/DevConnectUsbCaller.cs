@@ -379,8 +379,9 @@ namespace LSManagementTool.Wrapper
                 }
                 return results;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogTrace.TraceLog(ex);
                 return null;
             }
         }
@@ -588,6 +589,7 @@ namespace LSManagementTool.Wrapper
                         {
                             resultset.Errcode = 601;
                             resultset.State = SendingState.ConnectionErrorDevice;
+                            break;
                         }
                     }
                     resultset.State = SendingState.DeviceBusyError;
@@ -636,8 +638,16 @@ namespace LSManagementTool.Wrapper
                     {
                         // Re-reads every ADS device so that its USBDevice handle in AdsUsbDevice
                         // is replaced after the restart. With bSearch false, the old entry is
-                        // removed before the new one is added.
-                        Ads_ReadDeviceData(i, false);
+                        // removed before the new one is added. A device that does not answer yet
+                        // is tried again on the next round.
+                        try
+                        {
+                            Ads_ReadDeviceData(i, false);
+                        }
+                        catch (Exception ex)
+                        {
+                            LogTrace.TraceLog(ex);
+                        }
                     }
                 }
                 if (GetOidDataFromUsbDevice(ref searchThreadList))
@@ -719,7 +729,11 @@ namespace LSManagementTool.Wrapper
             // The indexers below need all eight keys. A partial result throws
             // KeyNotFoundException, which Ads_ReadSearchResult_OneLine catches and turns into
             // null.
-            if (!results.Any()) return null;
+            if (!results.Any())
+            {
+                device.Dispose();
+                return null;
+            }
             USB.PjlChallengeKey     = results["1.3.6.1.4.1.2435.2.4.3.2435.5.100.11.0"];
             USB.LsActivationVersion = results["1.3.6.1.4.1.2435.2.4.3.2435.5.102.1.0"];
             USB.LsActivationEnable  = (results["1.3.6.1.4.1.2435.2.4.3.2435.5.102.2.0"] == "ON") ? "1" : "0";
@@ -732,14 +746,16 @@ namespace LSManagementTool.Wrapper
             // The id is built from the USB descriptor serial and the device description.
             // SendOperationForUsb rebuilds it the same way to find the device.
             USB.DeviceId = LsDevice.MakeDeviceId(USB.Serial, USB.Model);
-            // Outside search mode the old handle is dropped first, because Dictionary.Add below
-            // throws when the key already exists.
+            // Outside search mode the old handle is disposed and dropped first, because
+            // Dictionary.Add below throws when the key already exists.
             if (!bSearch)
             {
+                if (SearchDevice.AdsUsbDevice.TryGetValue(USB.DeviceId, out var oldDevice)) oldDevice.Dispose();
                 SearchDevice.AdsUsbDevice.Remove(USB.DeviceId);
             }
             if (USB.LsActivationSupported == false)
             {
+                device.Dispose();
                 return null;
             }
             // Only devices that support activation are registered. An unsupported device keeps no
