@@ -213,7 +213,7 @@ namespace LSManagementTool.Forms
 					dev.Result = new SendingResult
 					{
 						Errcode = 0,
-						StageResult = (int)ResColumn.Result - 3, // challenge key取得での結果
+						StageResult = (int)SendingResult.Stage.PassCheck, // challenge key取得での結果
 						State = SendingState.InternalError
 					};
 				}
@@ -233,7 +233,7 @@ namespace LSManagementTool.Forms
 						dev.Result = new SendingResult
 						{
 							Errcode = 0,
-							StageResult = (int)ResColumn.Result - 3, // challenge key取得での結果
+							StageResult = (int)SendingResult.Stage.PassCheck, // challenge key取得での結果
 							State = SendingState.InternalError
 						};
 					}
@@ -281,7 +281,7 @@ namespace LSManagementTool.Forms
 						dev.Result = new SendingResult
 						{
 							State = SendingState.PasswordError,
-							StageResult = (int)ResColumn.Result - 3// challenge key取得での結果
+							StageResult = (int)SendingResult.Stage.PassCheck// challenge key取得での結果
 						};
 					}
 				}
@@ -311,7 +311,7 @@ namespace LSManagementTool.Forms
 					{
 						dev.Result = new SendingResult
 						{// setting completedが取得できない場合はerrcode触れない
-							StageResult = 5, State = SendingState.ConnectionErrorDevice
+							StageResult = (int)SendingResult.Stage.FileSend, State = SendingState.ConnectionErrorDevice
 						};
 						LogTrace.TraceLog($"Step1Error:{dev.IpAddress}:{dev.Result.State}:{result}");
 						return;
@@ -384,7 +384,7 @@ namespace LSManagementTool.Forms
 					dev.Result = new SendingResult
 					{
 						State = SendingState.SessionTimeout, Errcode = 0,
-						StageResult = (int)ResColumn.Result - 1 // Active pjl取得での結果
+						StageResult = (int)SendingResult.Stage.PjlModelCheck // Active pjl取得での結果
 					};
 				}
 				else if (dev.ConnectIf == ConnectInterface.Network)
@@ -455,7 +455,7 @@ namespace LSManagementTool.Forms
 			var snmp = new BrMuSnmpCaller();
 
 			// Stage 2 is the pre-send condition check.
-			ret.StageResult = (int)ResColumn.Result - 2; // 送信条件確認での結果
+			ret.StageResult = (int)SendingResult.Stage.BusyCheck; // 送信条件確認での結果
 
 			// pjl送信前の機器状態確認
 			var res = snmp.SNMPGet_Integer(obj.Ip,
@@ -497,7 +497,7 @@ namespace LSManagementTool.Forms
 			}
 
 			// Stage 5 marks the result of the send itself.
-			ret.StageResult = (int)ResColumn.Result + 1; // 処理結果
+			ret.StageResult = (int)SendingResult.Stage.FileSend; // 処理結果
 
 			//送信処理
 			SendData(ref obj, false);
@@ -667,7 +667,7 @@ namespace LSManagementTool.Forms
 						dev.Result = new SendingResult
 						{
 							State = SendingState.InternalError,
-							StageResult = 5
+							StageResult = (int)SendingResult.Stage.FileSend
 						};
 						continue;
 					}
@@ -676,11 +676,11 @@ namespace LSManagementTool.Forms
 						// Only the first command id is used. A device with no commands counts as
 						// done and shows the server message.
 						dev.CommandId = resdev.CommandIds[0];
-						dev.Result = new SendingResult { State = SendingState.Sending, StageResult = 5 };
+						dev.Result = new SendingResult { State = SendingState.Sending, StageResult = (int)SendingResult.Stage.FileSend };
 					}
 					else
 					{
-						dev.Result = new SendingResult { State = SendingState.SendFileSuccess, StageResult = 5 };
+						dev.Result = new SendingResult { State = SendingState.SendFileSuccess, StageResult = (int)SendingResult.Stage.FileSend };
 						dev.SendingResultMessage = resdev.Message;
 					}
 				}
@@ -868,7 +868,7 @@ namespace LSManagementTool.Forms
 				dev.Result = new SendingResult
 				{
 					Errcode = 0,
-					StageResult = 1,
+					StageResult = (int)SendingResult.Stage.PassCheck,
 					State = SendingState.Sending
 				};
 			}
@@ -881,7 +881,7 @@ namespace LSManagementTool.Forms
 					dev.Result = new SendingResult
 					{
 						Errcode = 0,
-						StageResult = 1, // oid確認
+						StageResult = (int)SendingResult.Stage.PassCheck, // oid確認
 						State = SendingState.InternalError
 					};
 				}
@@ -899,7 +899,7 @@ namespace LSManagementTool.Forms
 					dev.Result = new SendingResult
 					{
 						Errcode = 0,
-						StageResult = 1, // oid確認
+						StageResult = (int)SendingResult.Stage.PassCheck, // oid確認
 						State = SendingState.InternalError
 					};
 				}

@@ -559,7 +559,7 @@ namespace LSManagementTool.Wrapper
             int apt_err = 0;
 
             // Records this stage in the result before any send is attempted.
-            resultset.StageResult = 5;
+            resultset.StageResult = (int)SendingResult.Stage.FileSend;
             if (isAdsUsb)
             {
                 for (int i = 0; i < SearchDevice.AdsDeviceList.Count; i++)
