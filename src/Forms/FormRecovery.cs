@@ -242,7 +242,7 @@ namespace LSManagementTool.Forms
                                 PrinterName = dev.PrinterName,
                                 DeviceId = dev.DeviceId,
                                 AdsFlag = dev.AdsUsbFlag,
-                                Oid = "1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.1.0"
+                                Oid = Mib.OidSerialNumber
                             },
                             // Got PJL ChallengeKey from device
                             new DevConnectUsbCaller.DevConnectUsbCallerMibData()
@@ -250,7 +250,7 @@ namespace LSManagementTool.Forms
                                 PrinterName = dev.PrinterName,
                                 DeviceId = dev.DeviceId,
                                 AdsFlag = dev.AdsUsbFlag,
-                                Oid = "1.3.6.1.4.1.2435.2.4.3.2435.5.100.11.0"
+                                Oid = Mib.OidBrPjlChallengeKey
                             },
                         };
 
@@ -259,7 +259,7 @@ namespace LSManagementTool.Forms
                             // The serial number read over USB must match the selected device; a
                             // mismatch stops this device so the recovery commands are never sent
                             // to a different printer on that port.
-                            var productNoData = oids.FirstOrDefault(y => y.DeviceId == dev.DeviceId && y.Oid == "1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.1.0");
+                            var productNoData = oids.FirstOrDefault(y => y.DeviceId == dev.DeviceId && y.Oid == Mib.OidSerialNumber);
                             // If the serial cannot be read, the check is skipped and the challenge
                             // key alone decides whether to continue.
                             if (productNoData != null && productNoData.ConnectResult == (Int32)DevConnectUsbCaller.DevConnectResult.Success)
@@ -278,7 +278,7 @@ namespace LSManagementTool.Forms
 
                             var challengeKeyData =
                                 oids.FirstOrDefault(
-                                    y => y.DeviceId == dev.DeviceId && y.Oid == "1.3.6.1.4.1.2435.2.4.3.2435.5.100.11.0");
+                                    y => y.DeviceId == dev.DeviceId && y.Oid == Mib.OidBrPjlChallengeKey);
                             if (challengeKeyData != null &&
                                 challengeKeyData.ConnectResult == (Int32)DevConnectUsbCaller.DevConnectResult.Success)
                             {

@@ -325,11 +325,11 @@ namespace LSManagementTool.Forms
 					{
 						new DevConnectUsbCaller.DevConnectUsbCallerMibData
 						{
-							PrinterName = dev.PrinterName, DeviceId = dev.DeviceId, AdsFlag = dev.AdsUsbFlag, Oid = "1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.1.0", 
+							PrinterName = dev.PrinterName, DeviceId = dev.DeviceId, AdsFlag = dev.AdsUsbFlag, Oid = Mib.OidSerialNumber, 
 						},
 						new DevConnectUsbCaller.DevConnectUsbCallerMibData
 						{
-							PrinterName = dev.PrinterName, DeviceId = dev.DeviceId, AdsFlag = dev.AdsUsbFlag, Oid = "1.3.6.1.4.1.2435.2.4.3.2435.5.100.11.0", 
+							PrinterName = dev.PrinterName, DeviceId = dev.DeviceId, AdsFlag = dev.AdsUsbFlag, Oid = Mib.OidBrPjlChallengeKey, 
 						}
 					};
 					if (!DevConnectUsbCaller.GetOidDataFromUsbDevice(ref oiddatalist))
@@ -344,7 +344,7 @@ namespace LSManagementTool.Forms
 
 					var oiddev = oiddatalist.FirstOrDefault(y =>
 						y.DeviceId == dev.DeviceId &&
-						y.Oid == "1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.1.0"); // Serial number取得
+						y.Oid == Mib.OidSerialNumber); // Serial number取得
 					// A serial mismatch rejects the device only when the read itself succeeded. A
 					// failed serial read does not stop it here.
 					if (oiddev != null &&
@@ -360,7 +360,7 @@ namespace LSManagementTool.Forms
 						LogTrace.TraceLog($"can not connect device {dev.PrinterName}.{dev.Model}{dev.Serial}");
 						return;
 					}
-					var USBdev = oiddatalist.FirstOrDefault(y => y.DeviceId == dev.DeviceId && y.Oid == "1.3.6.1.4.1.2435.2.4.3.2435.5.100.11.0");// setting completed取得
+					var USBdev = oiddatalist.FirstOrDefault(y => y.DeviceId == dev.DeviceId && y.Oid == Mib.OidBrPjlChallengeKey);// setting completed取得
 					if (USBdev != null && USBdev.ConnectResult == 0)
 					{
 						dev.PjlChallengeKey = USBdev.Value;
@@ -459,7 +459,7 @@ namespace LSManagementTool.Forms
 
 			// pjl送信前の機器状態確認
 			var res = snmp.SNMPGet_Integer(obj.Ip,
-				"1.3.6.1.4.1.11.2.3.9.1.1.2.14.0", out var devSt,
+				Mib.OidGdStatusBusy, out var devSt,
 				2, 0, "public");
 			// Any result not listed here falls through and the send goes ahead.
 			switch (res)

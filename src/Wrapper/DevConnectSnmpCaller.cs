@@ -125,13 +125,13 @@ namespace LSManagementTool.Wrapper
             return true;
         }
         /// <summary>
-        /// Reads the value at 1.3.6.1.2.1.1.6.0, then reads 1.3.6.1.2.1.43.7.1.1.4.1.&lt;value&gt;
-        /// and reports true only when that reads 106. Any failed read or non-numeric reply gives
+        /// Reads the value at Mib.OidLocation, then reads Mib.OidLocalizationCharset.&lt;value&gt;
+        /// and reports true only when that reads 106 (UTF-8). Any failed read or non-numeric reply gives
         /// false, so the value is then encoded with Encoding.Default.
         /// </summary>
         private static bool IsUtf8Device(string ip){
             var val = string.Empty;
-            if (!CheckSingleOidValue(ip, "1.3.6.1.2.1.1.6.0", ref val)) { return false; }
+            if (!CheckSingleOidValue(ip, Mib.OidLocation, ref val)) { return false; }
 
             try
             {
@@ -139,11 +139,11 @@ namespace LSManagementTool.Wrapper
                 // into false.
                 if (Convert.ToInt32(val) > 0){
                     var outv = string.Empty;
-                    var targetOid = "1.3.6.1.2.1.43.7.1.1.4.1";
+                    var targetOid = Mib.OidLocalizationCharset;
                     targetOid += ".";
                     targetOid += val;
                     if (CheckSingleOidValue(ip, targetOid, ref outv)){
-                        if (Convert.ToInt32(outv) == 106){
+                        if (Convert.ToInt32(outv) == Mib.OidValueCharsetRfc3808Utf8){
                             return true;
                         }
                     }
@@ -343,7 +343,7 @@ namespace LSManagementTool.Wrapper
             ret.IpAddress = tokenize[(int) SearchColumnMember.IpAddress];
             ret.MacAddress = tokenize[(int) SearchColumnMember.MacAddress];
                 byte[] mac2;
-            Mib.Get_NetworkDeviceData(ret.IpAddress,"1.3.6.1.2.1.2.2.1.6.2",out mac2);
+            Mib.Get_NetworkDeviceData(ret.IpAddress,Mib.OidIfPhysAddress2,out mac2);
             ret.MacAddress2 = mac2 != null ? BitConverter.ToString(mac2).Replace("-",":") : string.Empty;
 
             // int.Parse throws on text that isn't a number; ReadSearchResult catches it and skips
@@ -356,13 +356,13 @@ namespace LSManagementTool.Wrapper
             ret.Contact = tokenize[(int) SearchColumnMember.Contact];
             ret.PjlChallengeKey = tokenize[(int) SearchColumnMember.PjlChallengeKey];
                 byte[] data;
-            Mib.Get_NetworkDeviceData(ret.IpAddress,"1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.82.4.0", out data);
+            Mib.Get_NetworkDeviceData(ret.IpAddress,Mib.OidBrSolutionSwitchAllStatus, out data);
             ret.SolutionSwitchAllStatus = data != null ? BitConverter.ToString(data).Replace("-",string.Empty) : string.Empty;
             ret.LsActivationVersion = tokenize[(int)SearchColumnMember.LsActivationVersion];
             ret.LsActivationEnable = tokenize[(int)SearchColumnMember.LsActivationEnable];
             ret.LsActivationModelName = tokenize[(int)SearchColumnMember.LsActivationModelName];
                 byte[] validationId;
-            Mib.Get_NetworkDeviceData(ret.IpAddress, "1.3.6.1.4.1.2435.2.4.3.2435.5.100.12.0", out validationId);
+            Mib.Get_NetworkDeviceData(ret.IpAddress, Mib.OidBrDeviceValidationId, out validationId);
             ret.DeviceValidationId = validationId != null ? BitConverter.ToString(validationId).Replace("-", string.Empty) : string.Empty;
             ret.ConnectIf = ConnectInterface.Network;
             ret.DeviceId = LsDevice.MakeDeviceId(ret.Serial,ret.Model);
@@ -606,9 +606,9 @@ namespace LSManagementTool.Wrapper
         public static string GetChallengeKeyMibDataToString(string ip, string serial){
             var ret = string.Empty;
             var items = new List<DevConnectSnmpCallerMibData>();
-            var getitem1 = new DevConnectSnmpCallerMibData() {Ip = ip, Oid = "1.3.6.1.4.1.2435.2.4.3.2435.5.100.11.0"};
+            var getitem1 = new DevConnectSnmpCallerMibData() {Ip = ip, Oid = Mib.OidBrPjlChallengeKey};
             items.Add(getitem1);
-            var getitem2 = new DevConnectSnmpCallerMibData() {Ip = ip, Oid = "1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.1.0"};
+            var getitem2 = new DevConnectSnmpCallerMibData() {Ip = ip, Oid = Mib.OidSerialNumber};
             items.Add(getitem2);
             if (!GetOidDataFromNetworkDevice(ref items)) return ret;
             // items keeps the order it was added in, so [0] is the key and [1] is the serial.
@@ -629,7 +629,7 @@ namespace LSManagementTool.Wrapper
             while (true)
             {
                 byte[] data;
-                Mib.Get_NetworkDeviceData(ip, "1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.82.4.0", out data);
+                Mib.Get_NetworkDeviceData(ip, Mib.OidBrSolutionSwitchAllStatus, out data);
                 if (data != null){
                     var s = BitConverter.ToString(data).Replace("-", string.Empty);
                     if (oldStatus != s)return s;
@@ -655,7 +655,7 @@ namespace LSManagementTool.Wrapper
             while (true){
                 var items = new List<DevConnectSnmpCallerMibData>();
                 foreach (var l in list){
-                    var item = new DevConnectSnmpCallerMibData() {Ip = l.Ip, Oid = "1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.1.0"};
+                    var item = new DevConnectSnmpCallerMibData() {Ip = l.Ip, Oid = Mib.OidSerialNumber};
                     items.Add(item);
                 }
                 var res = GetOidDataFromNetworkDevice(ref items);

@@ -244,14 +244,14 @@ namespace LSManagementTool.Wrapper
             #region GetPjlData
             List<string> oids = new List<string>()
             {
-                "1.3.6.1.4.1.2435.2.4.3.2435.5.100.11.0",
-                "1.3.6.1.4.1.2435.2.4.3.2435.5.102.3.0",
-                "1.3.6.1.4.1.2435.2.4.3.2435.5.102.1.0",
-                "1.3.6.1.4.1.2435.2.4.3.2435.5.102.2.0",
-                "1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.82.4.0",
-                "1.3.6.1.4.1.2435.2.4.3.2435.5.100.12.0",
-                "1.3.6.1.2.1.2.2.1.6.1",
-                "1.3.6.1.2.1.2.2.1.6.2"
+                Mib.OidBrPjlChallengeKey,
+                Mib.OidBrLsActivationModelName,
+                Mib.OidBrLsActivationVersion,
+                Mib.OidBrLsActivationEnable,
+                Mib.OidBrSolutionSwitchAllStatus,
+                Mib.OidBrDeviceValidationId,
+                Mib.OidIfPhysAddress1,
+                Mib.OidIfPhysAddress2
             };
             #endregion
 
@@ -263,17 +263,17 @@ namespace LSManagementTool.Wrapper
             // Every one of the eight keys must be present, because the indexer throws
             // KeyNotFoundException on a missing one. GetPjlDatas leaves a key out when its read
             // fails, and ReadSearchResult catches the exception and discards the whole list.
-            USB.PjlChallengeKey        = results["1.3.6.1.4.1.2435.2.4.3.2435.5.100.11.0"];
-            USB.LsActivationVersion    = results["1.3.6.1.4.1.2435.2.4.3.2435.5.102.1.0"];
+            USB.PjlChallengeKey        = results[Mib.OidBrPjlChallengeKey];
+            USB.LsActivationVersion    = results[Mib.OidBrLsActivationVersion];
             // Only the exact text "ON" counts as enabled. "on", an empty reply or a "?" reply
             // (stored as empty) all become "0".
-            USB.LsActivationEnable     = (results["1.3.6.1.4.1.2435.2.4.3.2435.5.102.2.0"] == "ON") ? "1" : "0";
-            USB.LsActivationModelName  = results["1.3.6.1.4.1.2435.2.4.3.2435.5.102.3.0"];
-            USB.SolutionSwitchAllStatus = results["1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.82.4.0"];
-            USB.DeviceValidationId     = results["1.3.6.1.4.1.2435.2.4.3.2435.5.100.12.0"];
+            USB.LsActivationEnable     = (results[Mib.OidBrLsActivationEnable] == "ON") ? "1" : "0";
+            USB.LsActivationModelName  = results[Mib.OidBrLsActivationModelName];
+            USB.SolutionSwitchAllStatus = results[Mib.OidBrSolutionSwitchAllStatus];
+            USB.DeviceValidationId     = results[Mib.OidBrDeviceValidationId];
             // Dashes become colons, for example 00-11-22-33-44-55 becomes 00:11:22:33:44:55.
-            USB.MacAddress             = results["1.3.6.1.2.1.2.2.1.6.1"].Replace('-', ':');
-            USB.MacAddress2            = results["1.3.6.1.2.1.2.2.1.6.2"].Replace('-', ':');
+            USB.MacAddress             = results[Mib.OidIfPhysAddress1].Replace('-', ':');
+            USB.MacAddress2            = results[Mib.OidIfPhysAddress2].Replace('-', ':');
 
             if (USB.LsActivationSupported == false)
             {
@@ -285,23 +285,23 @@ namespace LSManagementTool.Wrapper
         {
             switch (oid)
             {
-                case "1.3.6.1.4.1.2435.2.4.3.2435.5.100.11.0":
+                case Mib.OidBrPjlChallengeKey:
                     return PJL.GET_CHALLENGEKEY;
-                case "1.3.6.1.4.1.2435.2.4.3.2435.5.102.3.0":
+                case Mib.OidBrLsActivationModelName:
                     return PJL.GET_ACTIVATIONMODELNAME;
-                case "1.3.6.1.4.1.2435.2.4.3.2435.5.102.1.0":
+                case Mib.OidBrLsActivationVersion:
                     return PJL.GET_ACTIVATIONVERSION;
-                case "1.3.6.1.4.1.2435.2.4.3.2435.5.102.2.0":
+                case Mib.OidBrLsActivationEnable:
                     return PJL.GET_ACTIVATIONENABLE;
-                case "1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.82.4.0":
+                case Mib.OidBrSolutionSwitchAllStatus:
                     return PJL.GET_SSW;
-                case "1.3.6.1.4.1.2435.2.4.3.2435.5.100.12.0":
+                case Mib.OidBrDeviceValidationId:
                     return PJL.GET_VALIDATIONID;
-                case "1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.1.0":
+                case Mib.OidSerialNumber:
                     return PJL.GET_SERIALNUMBER;
-                case "1.3.6.1.2.1.2.2.1.6.1":
+                case Mib.OidIfPhysAddress1:
                     return PJL.GET_MACADDR1;
-                case "1.3.6.1.2.1.2.2.1.6.2":
+                case Mib.OidIfPhysAddress2:
                     return PJL.GET_MACADDR2;
                 default:
                     return new byte[]{ };
@@ -524,19 +524,19 @@ namespace LSManagementTool.Wrapper
                     PrinterName = device.PrinterName,
                     DeviceId = device.DeviceId,
                     AdsFlag = device.AdsUsbFlag,
-                    Oid = "1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.1.0"
+                    Oid = Mib.OidSerialNumber
                 },
                 new DevConnectUsbCallerMibData()
                 {
                     PrinterName = device.PrinterName,
                     DeviceId = device.DeviceId,
                     AdsFlag = device.AdsUsbFlag,
-                    Oid = "1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.82.4.0"
+                    Oid = Mib.OidBrSolutionSwitchAllStatus
                 }
             };
             if (GetOidDataFromUsbDevice(ref list))
             {
-                var serial = list.FirstOrDefault(y => y.DeviceId == device.DeviceId && y.Oid == "1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.1.0");
+                var serial = list.FirstOrDefault(y => y.DeviceId == device.DeviceId && y.Oid == Mib.OidSerialNumber);
                 // A serial that reads back differently means another device now answers under this
                 // printer name. An empty string is returned in that case. A failed serial read
                 // does not block the switch value.
@@ -545,7 +545,7 @@ namespace LSManagementTool.Wrapper
                     LogTrace.TraceLog($"Serial number didn't match.{device.PrinterName} {device.Model} {device.Serial}. Getvalue:{serial.Value}");
                     return string.Empty;
                 }
-                var solutionSWAll = list.FirstOrDefault(y => y.DeviceId == device.DeviceId && y.Oid == "1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.82.4.0");
+                var solutionSWAll = list.FirstOrDefault(y => y.DeviceId == device.DeviceId && y.Oid == Mib.OidBrSolutionSwitchAllStatus);
                 if (solutionSWAll != null && solutionSWAll.ConnectResult == 0)
                 {
                     return solutionSWAll.Value;
@@ -628,7 +628,7 @@ namespace LSManagementTool.Wrapper
                         PrinterName = nd.PrinterName,
                         DeviceId    = nd.DeviceId,
                         AdsFlag     = nd.AdsFlag,
-                        Oid         = "1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.1.0"
+                        Oid         = Mib.OidSerialNumber
                     };
                     searchThreadList.Add(thd);
                 }
@@ -706,14 +706,14 @@ namespace LSManagementTool.Wrapper
             var USB = new LsDevice();
             List<string> oids = new List<string>()
             {
-                "1.3.6.1.4.1.2435.2.4.3.2435.5.100.11.0",
-                "1.3.6.1.4.1.2435.2.4.3.2435.5.102.3.0",
-                "1.3.6.1.4.1.2435.2.4.3.2435.5.102.1.0",
-                "1.3.6.1.4.1.2435.2.4.3.2435.5.102.2.0",
-                "1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.82.4.0",
-                "1.3.6.1.4.1.2435.2.4.3.2435.5.100.12.0",
-                "1.3.6.1.2.1.2.2.1.6.1",
-                "1.3.6.1.2.1.2.2.1.6.2"
+                Mib.OidBrPjlChallengeKey,
+                Mib.OidBrLsActivationModelName,
+                Mib.OidBrLsActivationVersion,
+                Mib.OidBrLsActivationEnable,
+                Mib.OidBrSolutionSwitchAllStatus,
+                Mib.OidBrDeviceValidationId,
+                Mib.OidIfPhysAddress1,
+                Mib.OidIfPhysAddress2
             };
             var adsDev = SearchDevice.AdsDeviceList[count];
             var device = new USBDevice(adsDev);
@@ -734,14 +734,14 @@ namespace LSManagementTool.Wrapper
                 device.Dispose();
                 return null;
             }
-            USB.PjlChallengeKey     = results["1.3.6.1.4.1.2435.2.4.3.2435.5.100.11.0"];
-            USB.LsActivationVersion = results["1.3.6.1.4.1.2435.2.4.3.2435.5.102.1.0"];
-            USB.LsActivationEnable  = (results["1.3.6.1.4.1.2435.2.4.3.2435.5.102.2.0"] == "ON") ? "1" : "0";
-            USB.LsActivationModelName = results["1.3.6.1.4.1.2435.2.4.3.2435.5.102.3.0"];
-            USB.SolutionSwitchAllStatus = results["1.3.6.1.4.1.2435.2.3.9.4.2.1.5.5.82.4.0"];
-            USB.DeviceValidationId = results["1.3.6.1.4.1.2435.2.4.3.2435.5.100.12.0"];
-            USB.MacAddress = results["1.3.6.1.2.1.2.2.1.6.1"].Replace('-', ':');
-            USB.MacAddress2 = results["1.3.6.1.2.1.2.2.1.6.2"].Replace('-', ':');
+            USB.PjlChallengeKey     = results[Mib.OidBrPjlChallengeKey];
+            USB.LsActivationVersion = results[Mib.OidBrLsActivationVersion];
+            USB.LsActivationEnable  = (results[Mib.OidBrLsActivationEnable] == "ON") ? "1" : "0";
+            USB.LsActivationModelName = results[Mib.OidBrLsActivationModelName];
+            USB.SolutionSwitchAllStatus = results[Mib.OidBrSolutionSwitchAllStatus];
+            USB.DeviceValidationId = results[Mib.OidBrDeviceValidationId];
+            USB.MacAddress = results[Mib.OidIfPhysAddress1].Replace('-', ':');
+            USB.MacAddress2 = results[Mib.OidIfPhysAddress2].Replace('-', ':');
 
             // The id is built from the USB descriptor serial and the device description.
             // SendOperationForUsb rebuilds it the same way to find the device.
