@@ -884,7 +884,7 @@ namespace LSManagementTool
             var saveFD = new SaveFileDialog
             {
                 Filter = "CSV file(*.csv)|*.csv",
-                FileName = "LightSolution_DeviceList",
+                FileName = AppInfo.ExportFileName,
                 InitialDirectory = path
             };
 

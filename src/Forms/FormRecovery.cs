@@ -592,7 +592,7 @@ namespace LSManagementTool.Forms
             // instead.
             if (!DirectoryUtils.SafeCreateDirectory(Path.GetDirectoryName(filePath)))
             {
-                filePath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\RecoveryResult.csv";
+                filePath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\" + AppInfo.RecoveryResultLogFileName;
             }
             // A locked log file is not overwritten; a timestamped name is used, e.g.
             // RecoveryResult_20240101120000.csv.

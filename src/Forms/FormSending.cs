@@ -992,7 +992,7 @@ namespace LSManagementTool.Forms
 			{
 				// csvファイルでのみ保存可能にする
 				dialog.Filter = "csv files (*.csv)|*.csv";
-				dialog.FileName = "LightSolution_ActivateResults.csv";
+				dialog.FileName = AppInfo.DefaultLogFileName;
 				//logフォルダを開く
 				dialog.InitialDirectory = outputDir;
 				if (dialog.ShowDialog() == DialogResult.OK)
