@@ -74,18 +74,18 @@ namespace LSManagementTool
 
         private void FormMain_Shown(object sender, EventArgs e)
         {
-            var severStatus = SeverAccessCheck();
+            var serverStatus = ServerAccessCheck();
 
-            if (severStatus.Item1 != ServerControllerStatus.Success)
+            if (serverStatus.Item1 != ServerControllerStatus.Success)
             {
-                if (severStatus.Item1 == ServerControllerStatus.ConnectionError)
+                if (serverStatus.Item1 == ServerControllerStatus.ConnectionError)
                 {
-                    ErrorMessage.ShowErrorMessage(StringTable.FormTitle_Error, severStatus.Item2);
+                    ErrorMessage.ShowErrorMessage(StringTable.FormTitle_Error, serverStatus.Item2);
                     return;
                 }
                 else
                 {
-                    ErrorMessage.ShowErrorMessage(StringTable.FormTitle_Error, severStatus.Item2, true);
+                    ErrorMessage.ShowErrorMessage(StringTable.FormTitle_Error, serverStatus.Item2, true);
                     this.Close();
                     return;
                 }
@@ -93,18 +93,18 @@ namespace LSManagementTool
             SearchingDevices();
         }
 
-        private Tuple<ServerControllerStatus, string> SeverAccessCheck()
+        private Tuple<ServerControllerStatus, string> ServerAccessCheck()
         {
-            var severAccess = ServerController.ServerAccsess();
-            var status = severAccess.Item2;
+            var serverAccess = ServerController.ServerAccsess();
+            var status = serverAccess.Item2;
             string message;
 
             if (status == ServerControllerStatus.ConnectionError)
                 message = StringTable.ErrorInfo_ConnectNetworkFailed;
             else
-                message = severAccess.Item1.Message ?? String.Empty;
+                message = serverAccess.Item1.Message ?? String.Empty;
 
-            return new Tuple<ServerControllerStatus, string>(severAccess.Item2, message);
+            return new Tuple<ServerControllerStatus, string>(serverAccess.Item2, message);
         }
 
         private void SearchingDevices()
@@ -260,16 +260,16 @@ namespace LSManagementTool
 
             // A null server message falls back to the internal-error text so the confirmation
             // dialog always has something to show.
-            using (var sendConfimationConfirm = new FormConfirmation(serverResponseMessage ?? StringTable.Status_InternalErr))
+            using (var frmConfirmation = new FormConfirmation(serverResponseMessage ?? StringTable.Status_InternalErr))
             {
                 // Any result other than OK aborts the send; the confirmation form's status decides
                 // whether that is a plain cancel, an error message, or closing the application.
-                if (sendConfimationConfirm.ShowDialog() != DialogResult.OK)
+                if (frmConfirmation.ShowDialog() != DialogResult.OK)
                 {
-                    switch (sendConfimationConfirm.status)
+                    switch (frmConfirmation.status)
                     {
                         case ServerControllerStatus.AccsessError:
-                            ErrorMessage.ShowErrorMessage(StringTable.FormTitle_Error, sendConfimationConfirm.serverMessage, true);
+                            ErrorMessage.ShowErrorMessage(StringTable.FormTitle_Error, frmConfirmation.serverMessage, true);
                             Close();
                             break;
                         case ServerControllerStatus.ConnectionError:
@@ -279,7 +279,7 @@ namespace LSManagementTool
                         case ServerControllerStatus.Success:
                             break;
                         default:
-                            ErrorMessage.ShowErrorMessage(StringTable.FormTitle_Error, sendConfimationConfirm.serverMessage);
+                            ErrorMessage.ShowErrorMessage(StringTable.FormTitle_Error, frmConfirmation.serverMessage);
                             break;
                     }
                     return;
@@ -384,10 +384,10 @@ namespace LSManagementTool
             var checkedDevList = LsDevicesManager.Instance.GetAll().Where(
                                  x => x.Result.State != SendingState.ConnectionErrorDevice).ToList();
 
-            var serverController = ServerController.GetSswAndActivatedFunctionList(
+            var serverStatus = ServerController.GetSswAndActivatedFunctionList(
                                    checkedDevList, false, true, checkDeviceAlive);
 
-            switch (serverController)
+            switch (serverStatus)
             {
                 case ServerControllerStatus.AccsessError:
                     Close();
@@ -953,7 +953,7 @@ namespace LSManagementTool
             /// Returns the address bytes, or null for empty or unparsable text; IPv6 gives 16
             /// bytes.
             /// </summary>
-            private static byte[] ItemTextToIpStrings(string text)
+            private static byte[] ItemTextToIpSegments(string text)
             {
                 if (String.IsNullOrEmpty(text)) return null;
 
@@ -1034,8 +1034,8 @@ namespace LSManagementTool
                         var item1 = ((ListViewItem)obj1)?.SubItems[_column].Text;
                         var item2 = ((ListViewItem)obj2)?.SubItems[_column].Text;
 
-                        var item1Segments = ItemTextToIpStrings(item1);
-                        var item2Segments = ItemTextToIpStrings(item2);
+                        var item1Segments = ItemTextToIpSegments(item1);
+                        var item2Segments = ItemTextToIpSegments(item2);
                         ret = _bSort ? IpCompare(item1Segments, item2Segments)
                                      : IpCompare(item2Segments, item1Segments);
                         break;

@@ -182,13 +182,13 @@ namespace LSManagementTool
             }
 
             // リカバリー処理
-            ServerControllerStatus ServerStatus;
+            ServerControllerStatus serverStatus;
             // Throws if any device has a null CommandIds list.
             using (var frm = new FormRecovery(listDevice.Where(x => x.CommandIds.Any()).ToList()))
             {
                 frm.ShowDialog();
-                ServerStatus = frm.ServerControllerResponseStatus;
-                switch (ServerStatus)
+                serverStatus = frm.ServerControllerResponseStatus;
+                switch (serverStatus)
                 {
                     // The extra true argument is passed only for access errors. ConnectionError
                     // shows nothing here, so the caller decides what to display.
@@ -211,7 +211,7 @@ namespace LSManagementTool
                         break;
                 }
             }
-            return ServerStatus;
+            return serverStatus;
         }
 
 
@@ -225,13 +225,13 @@ namespace LSManagementTool
         {
             // Opens the receive dialog, which does the server exchange, then maps its result to an
             // error dialog or a recovery run.
-            ServerControllerStatus ServerStatus;
+            ServerControllerStatus serverStatus;
 
             using (var frm = new FormReceiving(listDevice, tmpIdOnly, checkDeviceAlive))
             {
                 frm.ShowDialog();
-                ServerStatus = frm.ServerStatus;
-                switch (ServerStatus)
+                serverStatus = frm.ServerStatus;
+                switch (serverStatus)
                 {
                     // When needRecovery is false, NeedRecovery is returned unchanged and no dialog
                     // is shown.
@@ -275,9 +275,9 @@ namespace LSManagementTool
                         Forms.ErrorMessage.ShowErrorMessage(StringTable.FormTitle_Error, frm.Message);
                         break;
                 }
-                ServerStatus = frm.ServerStatus;
+                serverStatus = frm.ServerStatus;
             }
-            return ServerStatus;
+            return serverStatus;
         }
 
         #endregion

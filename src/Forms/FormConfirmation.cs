@@ -34,9 +34,9 @@ namespace LSManagementTool.Forms {
             if (this.DialogResult == DialogResult.OK) {
                 return;
             }
-            var task = ServerController.SendActivateCancel();
-            status = task.Item2;
-            serverMessage = task.Item1.Message ?? string.Empty;
+            var result = ServerController.SendActivateCancel();
+            status = result.Item2;
+            serverMessage = result.Item1.Message ?? string.Empty;
         }
     }
 }

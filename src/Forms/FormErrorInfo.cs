@@ -14,7 +14,7 @@ namespace LSManagementTool.Forms
     /// </summary>
     public class FormErrorInfo : Form
     {
-        private readonly bool _exist;
+        private readonly bool _exit;
 
         private IContainer components;
         private Button buttonOK;
@@ -24,7 +24,7 @@ namespace LSManagementTool.Forms
         private PictureBox pictureBox1;
         private TextBox textBoxConfirmationErrorInfo;
 
-        public FormErrorInfo(string strTitle, string strErrorInfo, bool bExist = false, bool bCodeLink = false, bool bDeviceLink = false,bool needscroll=false)
+        public FormErrorInfo(string strTitle, string strErrorInfo, bool bExit = false, bool bCodeLink = false, bool bDeviceLink = false,bool needscroll=false)
         {
             InitializeComponent();
             #region set icon to the picture box to draw the image
@@ -37,7 +37,7 @@ namespace LSManagementTool.Forms
             #endregion
 
             Text = strTitle;
-            _exist = bExist;
+            _exit = bExit;
             labelErrorInfo.Text = strErrorInfo; 
 
             linkLabelCodeError.Visible = bCodeLink;
@@ -47,7 +47,7 @@ namespace LSManagementTool.Forms
             linkLabelDeviceError.Visible = bDeviceLink;
             linkLabelDeviceError.Links.Add(0, linkLabelDeviceError.Text.Length, AppInfo.GetDeviceErrorFilePath());
 
-            buttonOK.Text = bExist ? StringTable.ButtonExist : StringTable.Button_OK;
+            buttonOK.Text = bExit ? StringTable.ButtonExist : StringTable.Button_OK;
             // The read-only text box replaces the label so long messages can scroll.
             if (needscroll)
             {
@@ -69,9 +69,9 @@ namespace LSManagementTool.Forms
 
         private void FormErrorInfo_FormClosed(object sender, FormClosedEventArgs e)
         {
-            // With bExist set, closing this dialog in any way ends the whole application, not just
+            // With bExit set, closing this dialog in any way ends the whole application, not just
             // the dialog.
-            if (_exist) Application.Exit();
+            if (_exit) Application.Exit();
         }
 
         private void linkLabelCodeError_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
@@ -192,10 +192,10 @@ namespace LSManagementTool.Forms
         /// Shows the error dialog modally and blocks until it is closed; the form is disposed
         /// afterward.
         /// </summary>
-        public static void ShowErrorMessage(string strTitle, string strErrorInfo, bool bExist = false,
+        public static void ShowErrorMessage(string strTitle, string strErrorInfo, bool bExit = false,
                                             bool bCodeLink = false, bool bDeviceLink = false,bool needscroll=false)
         {
-            using (var formError = new FormErrorInfo(strTitle, strErrorInfo, bExist, bCodeLink, bDeviceLink,needscroll))
+            using (var formError = new FormErrorInfo(strTitle, strErrorInfo, bExit, bCodeLink, bDeviceLink,needscroll))
             {
                 formError.ShowDialog();
             }
