@@ -972,9 +972,9 @@ namespace LSManagementTool
                 if(ip1Segments == null) return -1;
                 if(ip2Segments == null) return 1;
 
-                if (ip1Segments.ToList().Count != 4)
+                if (ip1Segments.Count != 4)
                 {
-                    if (ip2Segments.ToList().Count != 4)
+                    if (ip2Segments.Count != 4)
                     {
                         ret = 0;
                     }
@@ -983,21 +983,21 @@ namespace LSManagementTool
                         ret = -1;
                     }
                 }
-                else if(ip2Segments.ToList().Count != 4)
+                else if(ip2Segments.Count != 4)
                 {
                     ret = 1;
                 }
                 else
                 {
-                    uint i;
+                    int i;
                     for (i = 0; i < 4; i++)
                     {
-                        if (ip1Segments[(int)i] > ip2Segments[(int)i])
+                        if (ip1Segments[i] > ip2Segments[i])
                         {
                             ret = 1;
                             break;
                         }
-                        else if (ip1Segments[(int)i] < ip2Segments[(int)i])
+                        else if (ip1Segments[i] < ip2Segments[i])
                         {
                             ret = -1;
                             break;

@@ -32,7 +32,7 @@ namespace LSManagementTool
             {
                 var proxy = GetWebProxy(url, port);
                 var networkCredential = new NetworkCredential(user, password);
-                proxy.Credentials = networkCredential as ICredentials;
+                proxy.Credentials = networkCredential;
                 return proxy;
             }
             catch (Exception)

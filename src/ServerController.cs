@@ -74,9 +74,6 @@ namespace LSManagementTool
         public static Tuple<ResponseItemData, ServerControllerStatus> GetActivatedFunctionList(List<LsDevice> devices, bool useTmpId = false)
         {
             var ret = ServerConnect.GetActivatedFunctionList(devices,useTmpId);
-            // With no tasks passed in, WaitAll returns immediately; the request above has already
-            // completed synchronously.
-            System.Threading.Tasks.Task.WaitAll();
             return MakeReturnData(ret.Item1, ret.Item2);
         }
         #endregion

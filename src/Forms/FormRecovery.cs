@@ -462,8 +462,6 @@ namespace LSManagementTool.Forms
         {
             var serverResult = ServerController.GetActivateCommand(device, commandId);
 
-            Task.WhenAll();
-
             // The response is accepted only when it holds exactly one device whose TempId matches
             // the request.
             if (serverResult.Item1.Devices != null 
@@ -494,8 +492,6 @@ namespace LSManagementTool.Forms
         private Tuple<List<ResponseDevice>, ServerControllerStatus, string> SendActivateFinish(List<LsDevice> devices)
         {
             var activateResult = ServerController.SendActivateFinish(devices);
-
-            Task.WaitAll();
 
             // TempIdError keeps the device list, as DoWork handles it like Success.
             if (activateResult.Item2 != ServerControllerStatus.Success && activateResult.Item2 != ServerControllerStatus.TempIdError)

@@ -637,7 +637,6 @@ namespace LSManagementTool.Forms
 				res = ServerController.GetActivationDevices(sendDevices, _activationCodeList);
 			}
 
-			Task.WaitAll();
 			ServerResponseMessage = res.Item1.Message;
 			ServerControllerResponseStatus = res.Item2;
 
@@ -692,7 +691,6 @@ namespace LSManagementTool.Forms
 		private bool CancelToServer()
 		{
 			var res = ServerController.SendActivateCancel();
-			Task.WaitAll();
 			// Message may be null here, so it is defaulted to empty before it is used.
 			ServerResponseMessage = res.Item1.Message ?? string.Empty;
 			ServerControllerResponseStatus = res.Item2;
@@ -732,7 +730,6 @@ namespace LSManagementTool.Forms
 		private Tuple<bool, List<ResponseDevice>> SendActivateFinish(List<LsDevice> devices)
 		{
 			var res = ServerController.SendActivateFinish(devices);
-			Task.WaitAll();
 			ServerResponseMessage = res.Item1.Message;
 			ServerControllerResponseStatus = res.Item2;
 
@@ -756,7 +753,6 @@ namespace LSManagementTool.Forms
 				res = ServerController.SendActivateResult(_activationCodeList);
 			}
 
-			Task.WhenAll();
 			ServerResponseMessage = res.Item1.Message;
 			ServerControllerResponseStatus = res.Item2;
 
@@ -810,7 +806,6 @@ namespace LSManagementTool.Forms
 		private byte[] GetActivatePjl(LsDevice device)
 		{
 			var res = ServerController.GetActivateCommand(device, "");
-			Task.WhenAll();
 			ServerResponseMessage = res.Item1.Message;
 			ServerControllerResponseStatus = res.Item2;
 

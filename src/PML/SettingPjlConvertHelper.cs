@@ -156,22 +156,22 @@ namespace LSManagementTool.PML
             {
                 switch (settingValue)
                 {
-                    case object I when I is int:
+                    case int _:
                         // An int is sent as its decimal ASCII digits. For example, 42 becomes the
                         // bytes 0x34 0x32.
                         settingValue = Encoding.UTF8.GetBytes(settingValue.ToString());
                         break;
 
-                    case object B when B is bool:
+                    case bool flag:
                         // A bool is sent as a single ASCII '1' or '0'.
-                        settingValue = ((bool)settingValue == true ? new byte[] { 0x31 } : new byte[] { 0x30 });
+                        settingValue = flag ? new byte[] { 0x31 } : new byte[] { 0x30 };
                         break;
-                    case object D when D is DateTime:
+                    case DateTime dateTime:
                         // A DateTime is converted only when the item's Type is "BinaryDateTime";
                         // otherwise it is passed on unchanged. Values of other types are also
                         // passed on unchanged.
                         if (pjlConversionItem.Type == "BinaryDateTime")
-                            settingValue = ConvertToBinaryDateTime((DateTime)settingValue);
+                            settingValue = ConvertToBinaryDateTime(dateTime);
                         break;
                 }
 

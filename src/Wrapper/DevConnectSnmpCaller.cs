@@ -302,11 +302,10 @@ namespace LSManagementTool.Wrapper
         /// and reads the results.
         /// </summary>
         public static int CreatePassCheckProcess(string infile, ref Process process){
-            const int result = 0; 
             var param = $"-pw \"{infile}\"";
             try { process = Process.Start(ExeFullPath,param);}
             catch (Exception e){LogTrace.TraceLog("CreatePassCheckProcess " + e);process = null;return 2001;}
-            return result;
+            return 0;
         }
         public static List<LsDevice> ReadSearchResult(string resfile){
             LogTrace.TraceLog("ReadSearchResult()");

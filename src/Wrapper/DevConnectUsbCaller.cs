@@ -510,10 +510,9 @@ namespace LSManagementTool.Wrapper
 
         private static string EliminateQuotes(string orignalData)
         {
-            var result = string.Empty;
             // Removes every double quote wherever it appears. For example "\"MFC-1\"" becomes
             // MFC-1.
-            return orignalData.Where(character => character != '\"').Aggregate(result, (current, s) => current + s.ToString());
+            return orignalData.Where(character => character != '\"').Aggregate(string.Empty, (current, s) => current + s.ToString());
         }
         public static string GetSolutionSwitchAllStatusForUsb(LsDevice device)
         {
